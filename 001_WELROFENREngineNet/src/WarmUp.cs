@@ -45,7 +45,7 @@ namespace WELROFEN.REngineNet
 			};
 			// The apartment state must be set before the thread starts, because it cannot change
 			// once the thread is running.
-			thread.SetApartmentState(System.Threading.ApartmentState.STA);
+			thread.TrySetApartmentState(System.Threading.ApartmentState.STA);
 			thread.Name = "WELROFEN.REngineNet warm-up";
 			thread.Start();
 		}

@@ -1,0 +1,179 @@
+/*
+ * The COM class that an APL application creates to run R in-process through R.NET. The R engine is
+ * process-wide: every instance shares it, and it stays up once started. Commands arrive as a string
+ * or as an array of lines, which are joined with line feeds.
+ */
+#region --- Using directives ---
+using System.Collections;
+using System.Runtime.InteropServices;
+using RDotNet;
+#endregion
+
+/// <summary>The R ENgine.</summary>
+namespace WELROFEN.REngineNet
+{
+	/// <summary>
+	/// COM-visible R engine: evaluates R code and converts the results for APL.
+	/// </summary>
+	[ComVisible(true)]
+	[Guid(ClassId)]
+	[ClassInterface(ClassInterfaceType.None)]
+	[ComDefaultInterface(typeof(IREngineNet))]
+	public class REngineNet : IREngineNet, IProvideClassInfo
+	{
+		#region --- Construction ---
+
+		/// <summary>Creates the engine over the Windows registry.</summary>
+		public REngineNet() : this(new WindowsRegistry())
+		{
+		}
+
+		/// <summary>Creates the engine over the given registry.</summary>
+		internal REngineNet(IRegistry registry)
+		{
+			this.registry = registry;
+			try
+			{
+				lock (CreateGuard.CreateGate)
+				{
+					REngine.SetEnvironmentVariables();
+					engine = REngine.GetInstance();
+				}
+			}
+			catch (Exception ex)
+			{
+				CreateGuard.LogCreateError(ex);
+				if (!QuietCreate) throw;
+				QuietCreateError = ex.MessageEx();
+			}
+		}
+		#endregion
+
+		#region --- Implementation ---
+
+		#region --- COM class info ---
+
+		int IProvideClassInfo.GetClassInfo(out System.Runtime.InteropServices.ComTypes.ITypeInfo typeInfo)
+			=> ComClassInfo.GetClassInfo(typeof(REngineNet), out typeInfo);
+		#endregion
+
+		#region --- Evaluation ---
+
+		/// <summary>Evaluates R code and returns its converted value, or null for an assignment.</summary>
+		public object Eval(object command)
+		{
+			var cmd = ToCommand(command);
+			if (cmd.IsAssignment())
+			{
+				engine.Evaluate(cmd);
+				return null!;
+			}
+			return engine.Evaluate(cmd).ConvertEvalRes(cmd)!;
+		}
+
+		/// <summary>Evaluates R code and returns nothing.</summary>
+		public void Evaluate(object cmds)
+			=> engine.Evaluate(ToCommand(cmds));
+
+		/// <summary>Sources an R script file.</summary>
+		public void RunScript(string scriptName)
+			=> engine.Evaluate($"source(\"{scriptName.FixPath()}\")");
+		#endregion
+
+		#region --- Not yet implemented ---
+
+		public string AssemblyPath => throw new NotImplementedException();
+		public object DataSets => throw new NotImplementedException();
+		public object InstalledPackages => throw new NotImplementedException();
+		public object LibPaths => throw new NotImplementedException();
+		public object Libraries => throw new NotImplementedException();
+		public object Ls => throw new NotImplementedException();
+		public object LSStr => throw new NotImplementedException();
+		public string RHome => throw new NotImplementedException();
+		public string RPath => throw new NotImplementedException();
+		public string RVersion => throw new NotImplementedException();
+		public string Version => throw new NotImplementedException();
+		public string WD { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+		public void About() => throw new NotImplementedException();
+		public void CloseDataSetsWindow() => throw new NotImplementedException();
+		public int EvalGGPlot(string formName, object cmds, double height, double width, int pointSize, int dpi) => throw new NotImplementedException();
+		public int EvalPlot(string formName, object cmds, double width, double height, int pointSize, int dpi) => throw new NotImplementedException();
+		public object GetDataSet(string varName, string packageName, int nbRecs) => throw new NotImplementedException();
+		public string[] GetFields(string rvar) => throw new NotImplementedException();
+		public object GetRegistryKeyValue(string keypath, string keyname) => throw new NotImplementedException();
+		public void InitGGPlot() => throw new NotImplementedException();
+		public void ProcessStart(string process) => throw new NotImplementedException();
+		public void ProcessStartMinimized(string process) => throw new NotImplementedException();
+		public double[,] RunLeverageR(string dataDir, string toolsDir, string inputFileName, string D, int numRep, int numSim) => throw new NotImplementedException();
+		public int RConsole(bool topmost) => throw new NotImplementedException();
+		public int RConsoleOut(bool topmost) => throw new NotImplementedException();
+		public string RegisteredDll => throw new NotImplementedException();
+		public string RegisterFolder => throw new NotImplementedException();
+		public string AssemblyPathDoc() => throw new NotImplementedException();
+		public string DataSetsDoc() => throw new NotImplementedException();
+		public string InstalledPackagesDoc() => throw new NotImplementedException();
+		public string LibPathsDoc() => throw new NotImplementedException();
+		public string LibrariesDoc() => throw new NotImplementedException();
+		public string LsDoc() => throw new NotImplementedException();
+		public string LSStrDoc() => throw new NotImplementedException();
+		public string RHomeDoc() => throw new NotImplementedException();
+		public string RPathDoc() => throw new NotImplementedException();
+		public string RVersionDoc() => throw new NotImplementedException();
+		public string VersionDoc() => throw new NotImplementedException();
+		public string WDDoc() => throw new NotImplementedException();
+		public string CloseDataSetsWindowDoc() => throw new NotImplementedException();
+		public string EvalDoc() => throw new NotImplementedException();
+		public string EvalGGPlotDoc() => throw new NotImplementedException();
+		public string EvalPlotDoc() => throw new NotImplementedException();
+		public string EvaluateDoc() => throw new NotImplementedException();
+		public string GetDataSetDoc() => throw new NotImplementedException();
+		public string GetFieldsDoc() => throw new NotImplementedException();
+		public string GetRegistryKeyValueDoc() => throw new NotImplementedException();
+		public string InitGGPlotDoc() => throw new NotImplementedException();
+		public string ProcessStartDoc() => throw new NotImplementedException();
+		public string ProcessStartMinimizedDoc() => throw new NotImplementedException();
+		public string RunScriptDoc() => throw new NotImplementedException();
+		public string RunLeverageRDoc() => throw new NotImplementedException();
+		public string RConsoleDoc() => throw new NotImplementedException();
+		public string RConsoleOutDoc() => throw new NotImplementedException();
+		public string RegisteredDllDoc() => throw new NotImplementedException();
+		public string RegisterFolderDoc() => throw new NotImplementedException();
+		public string AboutDoc() => throw new NotImplementedException();
+		public string Activate(string key) => throw new NotImplementedException();
+		public string Status() => throw new NotImplementedException();
+		public int DaysRemaining() => throw new NotImplementedException();
+		public string Licensee() => throw new NotImplementedException();
+		public bool IsLicensed() => throw new NotImplementedException();
+		public string MachineCode() => throw new NotImplementedException();
+		public string ActivateDoc() => throw new NotImplementedException();
+		public string StatusDoc() => throw new NotImplementedException();
+		public string DaysRemainingDoc() => throw new NotImplementedException();
+		public string LicenseeDoc() => throw new NotImplementedException();
+		public string IsLicensedDoc() => throw new NotImplementedException();
+		public string MachineCodeDoc() => throw new NotImplementedException();
+		#endregion
+
+		#region --- Private methods ---
+
+		// A command arrives as a string or as an array of lines (an APL nested vector).
+		private static string ToCommand(object cmds)
+			=> cmds is string text ? text : string.Join("\n", ((IEnumerable)cmds).Cast<object>());
+		#endregion
+
+		#region --- Properties ---
+
+		/// <summary>Set before creation to keep a creation error in QuietCreateError instead of throwing.</summary>
+		public static bool QuietCreate;
+
+		/// <summary>The message of the last creation error under QuietCreate.</summary>
+		public static string QuietCreateError = "";
+
+		/// <summary>The unique identifier (GUID) for the REngineNet class.</summary>
+		public const string ClassId = "8817b300-8735-4036-8d74-ce1226e24b49";
+
+		private readonly REngine engine = null!;
+		private readonly IRegistry registry;
+		#endregion
+		#endregion
+	}
+}
