@@ -7,6 +7,7 @@
 using System.Collections;
 using System.Runtime.InteropServices;
 using RDotNet;
+using static System.FormattableString;
 #endregion
 
 /// <summary>The R ENgine.</summary>
@@ -57,6 +58,51 @@ namespace WELROFEN.REngineNet
 			=> ComClassInfo.GetClassInfo(typeof(REngineNet), out typeInfo);
 		#endregion
 
+		#region --- Session state ---
+
+		/// <summary>Gets the full path of this assembly.</summary>
+		public string AssemblyPath => typeof(REngineNet).Assembly.Location;
+
+		/// <summary>Gets one tab-separated line (package, item, title) per available data set.</summary>
+		public object DataSets => engine
+			.Evaluate("data(package = .packages(all.available = TRUE))$results[, c(\"Package\", \"Item\", \"Title\")]")
+			.AsCharacterMatrix().ToStringMat().Transpose().ToStringList();
+
+		/// <summary>Gets the names of the installed packages.</summary>
+		public object InstalledPackages => Eval("rownames(installed.packages())");
+
+		/// <summary>Gets R's library paths.</summary>
+		public object LibPaths => Eval(".libPaths()");
+
+		/// <summary>Gets the attached packages.</summary>
+		public object Libraries => Eval("(.packages())");
+
+		/// <summary>Gets the names of the objects in the global environment.</summary>
+		public object Ls => Eval("ls()");
+
+		/// <summary>Gets the structure of each object in the global environment.</summary>
+		public object LSStr => Eval("capture.output(ls.str())");
+
+		/// <summary>Gets R's home folder.</summary>
+		public string RHome => Text("R.home()");
+
+		/// <summary>Gets the folder of R's programs.</summary>
+		public string RPath => Text("R.home(\"bin\")");
+
+		/// <summary>Gets R's version.</summary>
+		public string RVersion => Text("R.version.string");
+
+		/// <summary>Gets this assembly's version.</summary>
+		public string Version => typeof(REngineNet).Assembly.GetName().Version!.ToString();
+
+		/// <summary>Gets or sets R's working directory.</summary>
+		public string WD
+		{
+			get => Text("getwd()");
+			set => engine.Evaluate($"setwd(\"{value.FixPath()}\")");
+		}
+		#endregion
+
 		#region --- Evaluation ---
 
 		/// <summary>Evaluates R code and returns its converted value, or null for an assignment.</summary>
@@ -80,31 +126,52 @@ namespace WELROFEN.REngineNet
 			=> engine.Evaluate($"source(\"{scriptName.FixPath()}\")");
 		#endregion
 
+		#region --- Data ---
+
+		/// <summary>Loads a data set into the global environment and returns its first nbRecs records.</summary>
+		public object GetDataSet(string varName, string packageName, int nbRecs)
+		{
+			if (!varName.IsValidIdentifier())
+				throw new ArgumentException($"'{varName}' is not a valid data set name.", nameof(varName));
+			engine.Evaluate($"data(list = \"{varName}\", package = \"{packageName}\")");
+			return Eval($"head({varName}, {nbRecs})");
+		}
+
+		/// <summary>Gets the names of an R variable's fields.</summary>
+		public string[] GetFields(string rvar)
+			=> engine.Evaluate($"names({rvar})").AsCharacter().ToArray();
+
+		/// <summary>Runs the caller's LeverageR tool script and returns its numRep x numSim matrix.</summary>
+		public double[,] RunLeverageR(string dataDir, string toolsDir, string inputFileName, string D, int numRep, int numSim)
+		{
+			RunScript(toolsDir.FixPath() + "/LeverageR.R");
+			var cmd = Invariant($"LeverageR(\"{dataDir.FixPath()}\", \"{inputFileName}\", \"{D}\", {numRep}, {numSim})");
+			return ((object[,])engine.Evaluate(cmd).ConvertEvalRes(cmd)!).ToDoubleMat();
+		}
+		#endregion
+
+		#region --- Plots ---
+
+		/// <summary>Draws cmds into WD/formName.png; 1 when the file is written, else 0.</summary>
+		public int EvalPlot(string formName, object cmds, double width, double height, int pointSize, int dpi)
+			=> Plot(formName, ToCommand(cmds), width, height, pointSize, dpi);
+
+		/// <summary>Prints the ggplot that cmds give into WD/formName.png; note height before width.</summary>
+		public int EvalGGPlot(string formName, object cmds, double height, double width, int pointSize, int dpi)
+			=> Plot(formName, "print({\n" + ToCommand(cmds) + "\n})", width, height, pointSize, dpi);
+
+		/// <summary>Loads ggplot2.</summary>
+		public void InitGGPlot()
+			=> engine.Evaluate("library(ggplot2)");
+		#endregion
+
 		#region --- Not yet implemented ---
 
-		public string AssemblyPath => throw new NotImplementedException();
-		public object DataSets => throw new NotImplementedException();
-		public object InstalledPackages => throw new NotImplementedException();
-		public object LibPaths => throw new NotImplementedException();
-		public object Libraries => throw new NotImplementedException();
-		public object Ls => throw new NotImplementedException();
-		public object LSStr => throw new NotImplementedException();
-		public string RHome => throw new NotImplementedException();
-		public string RPath => throw new NotImplementedException();
-		public string RVersion => throw new NotImplementedException();
-		public string Version => throw new NotImplementedException();
-		public string WD { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
 		public void About() => throw new NotImplementedException();
 		public void CloseDataSetsWindow() => throw new NotImplementedException();
-		public int EvalGGPlot(string formName, object cmds, double height, double width, int pointSize, int dpi) => throw new NotImplementedException();
-		public int EvalPlot(string formName, object cmds, double width, double height, int pointSize, int dpi) => throw new NotImplementedException();
-		public object GetDataSet(string varName, string packageName, int nbRecs) => throw new NotImplementedException();
-		public string[] GetFields(string rvar) => throw new NotImplementedException();
 		public object GetRegistryKeyValue(string keypath, string keyname) => throw new NotImplementedException();
-		public void InitGGPlot() => throw new NotImplementedException();
 		public void ProcessStart(string process) => throw new NotImplementedException();
 		public void ProcessStartMinimized(string process) => throw new NotImplementedException();
-		public double[,] RunLeverageR(string dataDir, string toolsDir, string inputFileName, string D, int numRep, int numSim) => throw new NotImplementedException();
 		public int RConsole(bool topmost) => throw new NotImplementedException();
 		public int RConsoleOut(bool topmost) => throw new NotImplementedException();
 		public string RegisteredDll => throw new NotImplementedException();
@@ -154,6 +221,26 @@ namespace WELROFEN.REngineNet
 		#endregion
 
 		#region --- Private methods ---
+
+		private int Plot(string formName, string cmd, double width, double height, int pointSize, int dpi)
+		{
+			var file = $"{WD}/{formName}.png";
+			File.Delete(file);
+			engine.Evaluate(Invariant($"png(\"{file}\", width = {width}, height = {height}, units = \"in\", pointsize = {pointSize}, res = {dpi})"));
+			try
+			{
+				engine.Evaluate(cmd);
+			}
+			finally
+			{
+				engine.Evaluate("dev.off()");
+			}
+			return File.Exists(file) ? 1 : 0;
+		}
+
+		// The first element of a character result.
+		private string Text(string cmd)
+			=> (string)((object[])Eval(cmd))[0];
 
 		// A command arrives as a string or as an array of lines (an APL nested vector).
 		private static string ToCommand(object cmds)
