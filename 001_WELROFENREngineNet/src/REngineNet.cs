@@ -5,6 +5,7 @@
  */
 #region --- Using directives ---
 using System.Collections;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using RDotNet;
 using static System.FormattableString;
@@ -165,17 +166,102 @@ namespace WELROFEN.REngineNet
 			=> engine.Evaluate("library(ggplot2)");
 		#endregion
 
+		#region --- Registry ---
+
+		/// <summary>Reads a value under HKLM or HKCU; null when the key or the value is missing.</summary>
+		public object GetRegistryKeyValue(string keypath, string keyname)
+		{
+			var parts = keypath.Split('\\', 2);
+			var hive = parts[0].ToUpperInvariant() switch
+			{
+				"HKEY_LOCAL_MACHINE" or "HKLM" => registry.LocalMachine,
+				"HKEY_CURRENT_USER" or "HKCU" => registry.CurrentUser,
+				_ => throw new ArgumentException($"'{keypath}' starts with no known hive.", nameof(keypath)),
+			};
+			var key = parts.Length > 1 ? hive.OpenSubKey(parts[1]) : hive;
+			return key?.GetValue(keyname)!;
+		}
+
+		/// <summary>Gets the file that the COM registration of this class points to, "" when none.</summary>
+		public string RegisteredDll
+			=> (GetRegistryKeyValue($@"HKCU\Software\Classes\CLSID\{{{ClassId}}}\InprocServer32", "") as string)?.Trim('"') ?? "";
+
+		/// <summary>Gets the folder of <see cref="RegisteredDll"/>.</summary>
+		public string RegisterFolder
+			=> Path.GetDirectoryName(RegisteredDll) ?? "";
+		#endregion
+
+		#region --- Processes and windows ---
+
+		/// <summary>Starts a program or opens a document.</summary>
+		public void ProcessStart(string process)
+			=> Process.Start(new ProcessStartInfo(process) { UseShellExecute = true });
+
+		/// <summary>Starts a program or opens a document in a minimized window.</summary>
+		public void ProcessStartMinimized(string process)
+			=> Process.Start(new ProcessStartInfo(process) { UseShellExecute = true, WindowStyle = ProcessWindowStyle.Minimized });
+
+		/// <summary>Starts R's console in WD and returns its process id.</summary>
+		public int RConsole(bool topmost)
+		{
+			var console = Process.Start(new ProcessStartInfo(Path.Combine(RPath, OperatingSystem.IsWindows() ? "R.exe" : "R"))
+			{
+				UseShellExecute = true,
+				WorkingDirectory = WD,
+			})!;
+			if (topmost)
+			{
+				// A console program has no input idle state: its window is awaited instead.
+				SpinWait.SpinUntil(() => { console.Refresh(); return console.MainWindowHandle != IntPtr.Zero; }, 10000);
+				SetWindowPos(console.MainWindowHandle, HWND_TOPMOST, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE);
+			}
+			return console.Id;
+		}
+
+		/// <summary>Saves the session into WD, then starts R's console there with its objects.</summary>
+		public int RConsoleOut(bool topmost)
+		{
+			engine.Evaluate("save.image()");
+			return RConsole(topmost);
+		}
+
+		/// <summary>Shows the product, its version, its file and the licence status.</summary>
+		public void About()
+			=> MessageBoxW(IntPtr.Zero, $"WELROFEN.REngineNet\r\nVersion {Version}\r\n{AssemblyPath}\r\n\r\n{Status()}",
+				"About WELROFEN.REngineNet", MB_ICONINFORMATION);
+
+		/// <summary>Closes the "R data sets" window when it is open.</summary>
+		public void CloseDataSetsWindow()
+		{
+			var window = FindWindowW(null, "R data sets");
+			if (window != IntPtr.Zero)
+				PostMessageW(window, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+		}
+		#endregion
+
+		#region --- Licensing ---
+
+		/// <summary>Activates a licence key for this machine and answers in words.</summary>
+		public string Activate(string key) => License.Activate(key);
+
+		/// <summary>Tells to whom and until when the engine is licensed, or the machine code.</summary>
+		public string Status() => License.Status();
+
+		/// <summary>Gets the days left on the licence, 0 when none.</summary>
+		public int DaysRemaining() => License.DaysRemaining();
+
+		/// <summary>Gets the licensee, "" when none.</summary>
+		public string Licensee() => License.Licensee();
+
+		/// <summary>Determines whether a valid licence is saved.</summary>
+		public bool IsLicensed() => License.IsLicensed();
+
+		/// <summary>Gets this machine's code for a licence key.</summary>
+		public string MachineCode() => License.MachineCode();
+		#endregion
+
 		#region --- Not yet implemented ---
 
-		public void About() => throw new NotImplementedException();
-		public void CloseDataSetsWindow() => throw new NotImplementedException();
-		public object GetRegistryKeyValue(string keypath, string keyname) => throw new NotImplementedException();
-		public void ProcessStart(string process) => throw new NotImplementedException();
-		public void ProcessStartMinimized(string process) => throw new NotImplementedException();
-		public int RConsole(bool topmost) => throw new NotImplementedException();
-		public int RConsoleOut(bool topmost) => throw new NotImplementedException();
-		public string RegisteredDll => throw new NotImplementedException();
-		public string RegisterFolder => throw new NotImplementedException();
 		public string AssemblyPathDoc() => throw new NotImplementedException();
 		public string DataSetsDoc() => throw new NotImplementedException();
 		public string InstalledPackagesDoc() => throw new NotImplementedException();
@@ -206,12 +292,6 @@ namespace WELROFEN.REngineNet
 		public string RegisteredDllDoc() => throw new NotImplementedException();
 		public string RegisterFolderDoc() => throw new NotImplementedException();
 		public string AboutDoc() => throw new NotImplementedException();
-		public string Activate(string key) => throw new NotImplementedException();
-		public string Status() => throw new NotImplementedException();
-		public int DaysRemaining() => throw new NotImplementedException();
-		public string Licensee() => throw new NotImplementedException();
-		public bool IsLicensed() => throw new NotImplementedException();
-		public string MachineCode() => throw new NotImplementedException();
 		public string ActivateDoc() => throw new NotImplementedException();
 		public string StatusDoc() => throw new NotImplementedException();
 		public string DaysRemainingDoc() => throw new NotImplementedException();
@@ -245,6 +325,27 @@ namespace WELROFEN.REngineNet
 		// A command arrives as a string or as an array of lines (an APL nested vector).
 		private static string ToCommand(object cmds)
 			=> cmds is string text ? text : string.Join("\n", ((IEnumerable)cmds).Cast<object>());
+		#endregion
+
+		#region --- user32 ---
+
+		private const uint MB_ICONINFORMATION = 0x40;
+		private const uint WM_CLOSE = 0x10;
+		private const uint SWP_NOSIZE = 0x1;
+		private const uint SWP_NOMOVE = 0x2;
+		private static readonly IntPtr HWND_TOPMOST = new(-1);
+
+		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
+		private static extern int MessageBoxW(IntPtr hWnd, string text, string caption, uint type);
+
+		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
+		private static extern IntPtr FindWindowW(string? className, string windowName);
+
+		[DllImport("user32.dll")]
+		private static extern bool PostMessageW(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+
+		[DllImport("user32.dll")]
+		private static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int x, int y, int cx, int cy, uint flags);
 		#endregion
 
 		#region --- Properties ---
