@@ -29,4 +29,21 @@ public class EngineTests
         Assert.True(warmUp.Milliseconds() >= 0);
         Assert.Equal("", warmUp.Error());
     }
+
+    [Fact]
+    public void EveryDocIsConvertedForApl()
+    {
+        var r = new REngineNet();
+        var docs = typeof(IREngineNet).GetMethods().Where(m => m.Name.EndsWith("Doc")).ToList();
+        Assert.Equal(36, docs.Count);
+        Assert.All(docs, doc =>
+        {
+            var text = (string)doc.Invoke(r, null)!;
+            Assert.Equal(3, text.Split("\r").Length);
+            Assert.DoesNotContain('\n', text);
+            Assert.DoesNotContain('←', text);
+            Assert.DoesNotContain('⎕', text);
+        });
+        Assert.StartsWith("object Eval(object command)\r", r.EvalDoc());
+    }
 }

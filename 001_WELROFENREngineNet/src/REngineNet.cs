@@ -260,47 +260,158 @@ namespace WELROFEN.REngineNet
 		public string MachineCode() => License.MachineCode();
 		#endregion
 
-		#region --- Not yet implemented ---
+		#region --- Docs ---
 
-		public string AssemblyPathDoc() => throw new NotImplementedException();
-		public string DataSetsDoc() => throw new NotImplementedException();
-		public string InstalledPackagesDoc() => throw new NotImplementedException();
-		public string LibPathsDoc() => throw new NotImplementedException();
-		public string LibrariesDoc() => throw new NotImplementedException();
-		public string LsDoc() => throw new NotImplementedException();
-		public string LSStrDoc() => throw new NotImplementedException();
-		public string RHomeDoc() => throw new NotImplementedException();
-		public string RPathDoc() => throw new NotImplementedException();
-		public string RVersionDoc() => throw new NotImplementedException();
-		public string VersionDoc() => throw new NotImplementedException();
-		public string WDDoc() => throw new NotImplementedException();
-		public string CloseDataSetsWindowDoc() => throw new NotImplementedException();
-		public string EvalDoc() => throw new NotImplementedException();
-		public string EvalGGPlotDoc() => throw new NotImplementedException();
-		public string EvalPlotDoc() => throw new NotImplementedException();
-		public string EvaluateDoc() => throw new NotImplementedException();
-		public string GetDataSetDoc() => throw new NotImplementedException();
-		public string GetFieldsDoc() => throw new NotImplementedException();
-		public string GetRegistryKeyValueDoc() => throw new NotImplementedException();
-		public string InitGGPlotDoc() => throw new NotImplementedException();
-		public string ProcessStartDoc() => throw new NotImplementedException();
-		public string ProcessStartMinimizedDoc() => throw new NotImplementedException();
-		public string RunScriptDoc() => throw new NotImplementedException();
-		public string RunLeverageRDoc() => throw new NotImplementedException();
-		public string RConsoleDoc() => throw new NotImplementedException();
-		public string RConsoleOutDoc() => throw new NotImplementedException();
-		public string RegisteredDllDoc() => throw new NotImplementedException();
-		public string RegisterFolderDoc() => throw new NotImplementedException();
-		public string AboutDoc() => throw new NotImplementedException();
-		public string ActivateDoc() => throw new NotImplementedException();
-		public string StatusDoc() => throw new NotImplementedException();
-		public string DaysRemainingDoc() => throw new NotImplementedException();
-		public string LicenseeDoc() => throw new NotImplementedException();
-		public string IsLicensedDoc() => throw new NotImplementedException();
-		public string MachineCodeDoc() => throw new NotImplementedException();
+		/// <summary>Help for AssemblyPath.</summary>
+		public string AssemblyPathDoc()
+			=> Doc("string AssemblyPath (read-only)", "Gets the full path of the engine's DLL.", "p←'R' ⎕wi 'xAssemblyPath'");
+
+		/// <summary>Help for DataSets.</summary>
+		public string DataSetsDoc()
+			=> Doc("object DataSets (read-only)", "Gets one tab-separated line (package, item, title) for each data set of the installed packages.", "d←'R' ⎕wi 'xDataSets'");
+
+		/// <summary>Help for InstalledPackages.</summary>
+		public string InstalledPackagesDoc()
+			=> Doc("object InstalledPackages (read-only)", "Gets the names of the installed R packages.", "p←'R' ⎕wi 'xInstalledPackages'");
+
+		/// <summary>Help for LibPaths.</summary>
+		public string LibPathsDoc()
+			=> Doc("object LibPaths (read-only)", "Gets the folders where R looks for packages.", "p←'R' ⎕wi 'xLibPaths'");
+
+		/// <summary>Help for Libraries.</summary>
+		public string LibrariesDoc()
+			=> Doc("object Libraries (read-only)", "Gets the names of the attached R packages.", "p←'R' ⎕wi 'xLibraries'");
+
+		/// <summary>Help for Ls.</summary>
+		public string LsDoc()
+			=> Doc("object Ls (read-only)", "Gets the names of the objects in R's global environment.", "n←'R' ⎕wi 'xLs'");
+
+		/// <summary>Help for LSStr.</summary>
+		public string LSStrDoc()
+			=> Doc("object LSStr (read-only)", "Gets the structure of each object in R's global environment, one line each.", "s←'R' ⎕wi 'xLSStr'");
+
+		/// <summary>Help for RHome.</summary>
+		public string RHomeDoc()
+			=> Doc("string RHome (read-only)", "Gets R's home folder.", "h←'R' ⎕wi 'xRHome'");
+
+		/// <summary>Help for RPath.</summary>
+		public string RPathDoc()
+			=> Doc("string RPath (read-only)", "Gets the folder of R's programs.", "p←'R' ⎕wi 'xRPath'");
+
+		/// <summary>Help for RVersion.</summary>
+		public string RVersionDoc()
+			=> Doc("string RVersion (read-only)", "Gets R's version string.", "v←'R' ⎕wi 'xRVersion'");
+
+		/// <summary>Help for Version.</summary>
+		public string VersionDoc()
+			=> Doc("string Version (read-only)", "Gets the version of the engine's DLL.", "v←'R' ⎕wi 'xVersion'");
+
+		/// <summary>Help for WD.</summary>
+		public string WDDoc()
+			=> Doc("string WD (read and write)", "Gets or sets R's working directory, where plots are written.", "'R' ⎕wi 'xWD' 'c:\\temp' ⋄ d←'R' ⎕wi 'xWD'");
+
+		/// <summary>Help for CloseDataSetsWindow.</summary>
+		public string CloseDataSetsWindowDoc()
+			=> Doc("void CloseDataSetsWindow()", "Closes the window titled \"R data sets\" when it is open.", "'R' ⎕wi 'XCloseDataSetsWindow'");
+
+		/// <summary>Help for Eval.</summary>
+		public string EvalDoc()
+			=> Doc("object Eval(object command)", "Evaluates R code, a string or nested lines, and returns its value; an assignment returns null.", "r←'R' ⎕wi 'XEval' 'mean(1:10)'");
+
+		/// <summary>Help for EvalGGPlot.</summary>
+		public string EvalGGPlotDoc()
+			=> Doc("int EvalGGPlot(string formName, object cmds, double height, double width, int pointSize, int dpi)", "Prints the ggplot that cmds give into WD\\formName.png, height before width in inches; 1 when written, else 0.", "ok←'R' ⎕wi 'XEvalGGPlot' 'g1' 'ggplot(mtcars, aes(wt, mpg)) + geom_point()' 4 5 12 96");
+
+		/// <summary>Help for EvalPlot.</summary>
+		public string EvalPlotDoc()
+			=> Doc("int EvalPlot(string formName, object cmds, double width, double height, int pointSize, int dpi)", "Draws cmds into WD\\formName.png, width before height in inches; 1 when written, else 0.", "ok←'R' ⎕wi 'XEvalPlot' 'p1' 'plot(1:10)' 5 4 12 96");
+
+		/// <summary>Help for Evaluate.</summary>
+		public string EvaluateDoc()
+			=> Doc("void Evaluate(object cmds)", "Evaluates R code, a string or nested lines, and returns nothing.", "'R' ⎕wi 'XEvaluate' ('x <- 1:10' 'y <- x^2')");
+
+		/// <summary>Help for GetDataSet.</summary>
+		public string GetDataSetDoc()
+			=> Doc("object GetDataSet(string varName, string packageName, int nbRecs)", "Loads a data set of a package into R's global environment and returns its names and first nbRecs records.", "d←'R' ⎕wi 'XGetDataSet' 'mtcars' 'datasets' 5");
+
+		/// <summary>Help for GetFields.</summary>
+		public string GetFieldsDoc()
+			=> Doc("string[] GetFields(string rvar)", "Gets the names of an R variable's fields.", "f←'R' ⎕wi 'XGetFields' 'mtcars'");
+
+		/// <summary>Help for GetRegistryKeyValue.</summary>
+		public string GetRegistryKeyValueDoc()
+			=> Doc("object GetRegistryKeyValue(string keypath, string keyname)", "Reads a value under HKLM or HKCU; null when the key or the value is missing.", "v←'R' ⎕wi 'XGetRegistryKeyValue' 'HKLM\\SOFTWARE\\R-core\\R' 'InstallPath'");
+
+		/// <summary>Help for InitGGPlot.</summary>
+		public string InitGGPlotDoc()
+			=> Doc("void InitGGPlot()", "Loads the ggplot2 package.", "'R' ⎕wi 'XInitGGPlot'");
+
+		/// <summary>Help for ProcessStart.</summary>
+		public string ProcessStartDoc()
+			=> Doc("void ProcessStart(string process)", "Starts a program or opens a document.", "'R' ⎕wi 'XProcessStart' 'c:\\temp\\p1.png'");
+
+		/// <summary>Help for ProcessStartMinimized.</summary>
+		public string ProcessStartMinimizedDoc()
+			=> Doc("void ProcessStartMinimized(string process)", "Starts a program or opens a document in a minimized window.", "'R' ⎕wi 'XProcessStartMinimized' 'notepad.exe'");
+
+		/// <summary>Help for RunScript.</summary>
+		public string RunScriptDoc()
+			=> Doc("void RunScript(string scriptName)", "Runs an R script file with source().", "'R' ⎕wi 'XRunScript' 'c:\\scripts\\init.R'");
+
+		/// <summary>Help for RunLeverageR.</summary>
+		public string RunLeverageRDoc()
+			=> Doc("double[,] RunLeverageR(string dataDir, string toolsDir, string inputFileName, string D, int numRep, int numSim)", "Sources toolsDir\\LeverageR.R and returns the numRep by numSim matrix of its LeverageR function for the data file.", "m←'R' ⎕wi 'XRunLeverageR' 'c:\\data' 'c:\\tools' 'in.csv' 'y ~ x' 10 100");
+
+		/// <summary>Help for RConsole.</summary>
+		public string RConsoleDoc()
+			=> Doc("int RConsole(bool topmost)", "Starts R's console in WD, on top of other windows when topmost is 1, and returns its process id.", "id←'R' ⎕wi 'XRConsole' 1");
+
+		/// <summary>Help for RConsoleOut.</summary>
+		public string RConsoleOutDoc()
+			=> Doc("int RConsoleOut(bool topmost)", "Saves the session into WD, then starts R's console there with the same objects; returns its process id.", "id←'R' ⎕wi 'XRConsoleOut' 0");
+
+		/// <summary>Help for RegisteredDll.</summary>
+		public string RegisteredDllDoc()
+			=> Doc("string RegisteredDll (read-only)", "Gets the file that the COM registration of the engine points to, empty when not registered.", "f←'R' ⎕wi 'xRegisteredDll'");
+
+		/// <summary>Help for RegisterFolder.</summary>
+		public string RegisterFolderDoc()
+			=> Doc("string RegisterFolder (read-only)", "Gets the folder of the registered file.", "d←'R' ⎕wi 'xRegisterFolder'");
+
+		/// <summary>Help for About.</summary>
+		public string AboutDoc()
+			=> Doc("void About()", "Shows the engine's version, file and licence status in a message box.", "'R' ⎕wi 'XAbout'");
+
+		/// <summary>Help for Activate.</summary>
+		public string ActivateDoc()
+			=> Doc("string Activate(string key)", "Saves a licence key that is valid for this machine and answers in words.", "m←'R' ⎕wi 'XActivate' key");
+
+		/// <summary>Help for Status.</summary>
+		public string StatusDoc()
+			=> Doc("string Status()", "Tells to whom and until when the engine is licensed, or the machine code when it is not.", "s←'R' ⎕wi 'XStatus'");
+
+		/// <summary>Help for DaysRemaining.</summary>
+		public string DaysRemainingDoc()
+			=> Doc("int DaysRemaining()", "Gets the days left on the licence, 0 when there is none.", "n←'R' ⎕wi 'XDaysRemaining'");
+
+		/// <summary>Help for Licensee.</summary>
+		public string LicenseeDoc()
+			=> Doc("string Licensee()", "Gets the licensee, empty when there is none.", "l←'R' ⎕wi 'XLicensee'");
+
+		/// <summary>Help for IsLicensed.</summary>
+		public string IsLicensedDoc()
+			=> Doc("bool IsLicensed()", "Returns 1 when a valid licence is saved, else 0.", "b←'R' ⎕wi 'XIsLicensed'");
+
+		/// <summary>Help for MachineCode.</summary>
+		public string MachineCodeDoc()
+			=> Doc("string MachineCode()", "Gets this machine's code, which a licence key is made for.", "c←'R' ⎕wi 'XMachineCode'");
 		#endregion
 
 		#region --- Private methods ---
+
+		// A Doc text: its lines joined by CR LF, converted for the APL code page.
+		private static string Doc(params string[] lines)
+			=> string.Join("\r\n", lines).ConvertAPLChars();
 
 		private int Plot(string formName, string cmd, double width, double height, int pointSize, int dpi)
 		{
