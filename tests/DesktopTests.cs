@@ -20,9 +20,6 @@ public class DesktopTests
         public IRegistryKey CurrentUser => new Key(keys, "HKCU");
     }
 
-    private static string NewFolder()
-        => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-
     [Fact]
     public void RegistryValuesAndTheRegistration()
     {
@@ -48,7 +45,7 @@ public class DesktopTests
     [Fact]
     public void ProcessStartRunsAProgram()
     {
-        var folder = NewFolder();
+        var folder = SessionTests.NewFolder();
         var script = Path.Combine(folder, "trace.sh");
         File.WriteAllText(script, $"#!/bin/sh\ntouch '{folder}/trace'\n");
         File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
@@ -60,7 +57,7 @@ public class DesktopTests
     public void RConsoleOutSavesTheSessionAndStartsR()
     {
         var r = new REngineNet();
-        r.WD = NewFolder();
+        r.WD = SessionTests.NewFolder();
         r.Evaluate("saved <- 42");
         var id = r.RConsoleOut(false);
         Assert.True(File.Exists(Path.Combine(r.WD, ".RData")));

@@ -7,8 +7,7 @@ public class LicenseTests
 {
     public LicenseTests()
         // Saved keys go to a folder of the test's own, not the user's.
-        => Environment.SetEnvironmentVariable("XDG_DATA_HOME",
-            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName);
+        => Environment.SetEnvironmentVariable("XDG_DATA_HOME", SessionTests.NewFolder());
 
     [Fact]
     public void KeysThatDoNotCheckOutLeaveTheEngineUnlicensed()

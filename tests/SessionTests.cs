@@ -2,7 +2,7 @@ namespace WELROFEN.REngineNet.Tests;
 
 public class SessionTests
 {
-    private static string NewFolder()
+    internal static string NewFolder()
         => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
     [Fact]

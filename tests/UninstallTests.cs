@@ -10,14 +10,11 @@ public class UninstallTests
     private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
     private static readonly string Uninstaller = Path.Combine(Root, "002_WELROFENUninstall/bin", Configuration, "net48/WELROFEN.Uninstall.exe");
     private const string Clsid = "{8817b300-8735-4036-8d74-ce1226e24b49}";
-    private readonly string home = NewFolder();
-
-    private static string NewFolder()
-        => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+    private readonly string home = SessionTests.NewFolder();
 
     private static string Install(params string[] names)
     {
-        var folder = NewFolder();
+        var folder = SessionTests.NewFolder();
         foreach (var name in names)
             File.WriteAllText(Path.Combine(folder, name), "");
         return folder;
