@@ -21,9 +21,9 @@ public class ExtensionsTests
     {
         // The command text wins over the shape.
         Assert.Equal(new[] { "1", "2" }, R("1:2").ConvertEvalRes("capture.output(1:2)"));
-        // Whole numbers become int, others stay double; an NA sends the matrix to strings.
+        // Whole numbers become int, others (and NA) stay double; a character matrix gives strings.
         Assert.Equal(new object[,] { { 3 }, { 2.5 } }, R("matrix(c(3, 2.5), 1)").ConvertEvalRes("m"));
-        Assert.Equal(new string?[,] { { "1" }, { null } }, R("matrix(c(1, NA), 1)").ConvertEvalRes("m"));
+        Assert.Equal(new object[,] { { 1 }, { double.NaN } }, R("matrix(c(1, NA), 1)").ConvertEvalRes("m"));
         Assert.Equal(new[,] { { "a\nb" } }, R("matrix('a\nb')").ConvertEvalRes("m"));
         // A data frame is [column, row] with the names first; string cells lose their line feeds.
         Assert.Equal(new object[,] { { "a", 1, 2 }, { "b", "uv", "w" } },
@@ -39,6 +39,7 @@ public class ExtensionsTests
     {
         var strings = R("matrix(c('a', 'b', 'c\nd', 'e'), 2)").AsCharacterMatrix().ToStringMat();
         Assert.Equal(new[,] { { "a", "b" }, { "cd", "e" } }, strings);
+        Assert.Equal(new string?[,] { { "a" }, { null } }, R("matrix(c('a', NA), 1)").AsCharacterMatrix().ToStringMat());
         Assert.Equal(new[] { "a\tcd\t", "b\te\t" }, strings.Transpose().ToStringList());
         Assert.Equal(new int[0, 0], new int[0, 0].Transpose());
         Assert.Equal(new[,] { { 1.0, 3.0 }, { 2.0, 4.5 } }, new object[,] { { 1, 2 }, { 3, 4.5 } }.ToDoubleMat());

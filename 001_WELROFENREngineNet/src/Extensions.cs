@@ -90,12 +90,9 @@ public static class Extensions
                     {
                         for (var j = 0; j < mat.ColumnCount; j++)
                         {
-                            // Convert.ToInt32 rounds, so a value equals its rounding only when it
-                            // is whole: 3.0 is stored as int 3, and 2.5 stays a double. NaN, or a
-                            // value beyond the int range, makes Convert.ToInt32 throw
-                            // OverflowException, which sends the whole matrix to the character
-                            // fallback below.
-                            numObj[j, i] = mat[i, j] == Convert.ToInt32(mat[i, j]) ? (object)Convert.ToInt32(mat[i, j]) : mat[i, j];
+                            // Only a whole value within the int range is stored as an int: 3.0 is
+                            // int 3, while 2.5, NaN (NA) and values beyond the int range stay doubles.
+                            numObj[j, i] = mat[i, j] % 1 == 0 && Math.Abs(mat[i, j]) <= int.MaxValue ? (object)(int)mat[i, j] : mat[i, j];
                         }
                     }
 
@@ -161,7 +158,7 @@ public static class Extensions
 
     /// <summary>
     /// Detects whether <paramref name="command"/> looks like an R assignment
-    /// (i.e. only letters or digits precede the first <c>=</c> or <c>&lt;-</c>).
+    /// (i.e. only letters or digits precede the first <c>=</c> or <c>&lt;-</c>; <c>==</c> is no assignment).
     /// </summary>
     /// <param name="command">The R command text.</param>
     public static bool IsAssignment(this string command)
@@ -171,9 +168,9 @@ public static class Extensions
         if (command.Contains("=") || command.Contains("<-"))
         {
             var sp1 = command.IndexOf("=");
-            // A missing marker becomes 0x186A0, so Math.Min picks the position of the marker that
-            // is present.
-            sp1 = sp1 == -1 ? 0x186A0 : sp1;
+            // A missing marker, or a first '=' that begins "==", becomes 0x186A0, so Math.Min picks
+            // the position of the other marker; the loop then stops at the '=' itself.
+            sp1 = sp1 == -1 || sp1 == command.IndexOf("==") ? 0x186A0 : sp1;
             var sp2 = command.IndexOf("<-");
             sp2 = sp2 == -1 ? 0x186A0 : sp2;
             var min = Math.Min(sp1, sp2);
@@ -229,8 +226,8 @@ public static class Extensions
             for (var j = 0; j < cmat.ColumnCount; j++)
             {
                 // Uses the same [column, row] layout as ConvertEvalRes, with line feeds stripped
-                // from every cell.
-                mat1[j, i] = cmat[i, j].Replace("\n", "");
+                // from every cell; an NA cell stays null.
+                mat1[j, i] = cmat[i, j]?.Replace("\n", "");
             }
         }
 
