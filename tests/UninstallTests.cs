@@ -8,7 +8,7 @@ public class UninstallTests
 {
     private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
     private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-    private static readonly string Uninstaller = Path.Combine(Root, "002_WELROFENUninstall/bin", Configuration, "net48/WELROFEN.Uninstall.exe");
+    private static readonly string Uninstaller = Path.Combine(Root, "WELROFEN.Uninstall/bin", Configuration, "net48/WELROFEN.Uninstall.exe");
     private const string Clsid = "{8817b300-8735-4036-8d74-ce1226e24b49}";
     private readonly string home = SessionTests.NewFolder();
 
