@@ -62,224 +62,217 @@ public static class AplChars
     /// <returns>The converted string with newlines removed.</returns>
     public static string ConvertAPLChars(this string str)
     {
-        // Despite its name, w1252 holds whatever ansiEncoding resolved to, which may be Latin-1 or
-        // the machine's own single-byte code page.
-        var w1252 = ansiEncoding;
         // Collects one output character per input character, mapped or not, so before line feeds
         // are stripped the result has the same length as str. A null str throws
         // NullReferenceException at str.Length below.
-        var templist = new List<char>();
-        char ch;
+        var converted = new List<char>();
         for (var i = 0; i < str.Length; i++)
         {
-            ch = str[i];
-            var intCh = (int)ch;
+            var ch = str[i];
 
             // Each case compares a single UTF-16 code unit against a value below 10000. A
             // character that matches no case keeps its original value.
-            switch (intCh)
+            switch ((int)ch)
             {
                 // Each mapped case decodes one byte with the shared encoding. One byte through a
                 // single-byte encoding yields a one-character string, which Convert.ToChar(string)
                 // needs, since it throws for any other length. Example: "a¯b" keeps 'a' and 'b'
                 // and replaces the macron (code 175) with whatever byte 0xFD decodes to.
                 case 175:
-                    ch = Convert.ToChar(w1252.GetString([0xFD]));  // ¯
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xFD]));  // ¯
                     break;
                 case 8804:
-                    ch = Convert.ToChar(w1252.GetString([0xF3]));  // ≤
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xF3]));  // ≤
                     break;
                 case 8805:
-                    ch = Convert.ToChar(w1252.GetString([0xF2]));  // ≥
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xF2]));  // ≥
                     break;
                 case 8800:
-                    ch = Convert.ToChar(w1252.GetString([0x86]));  // ≠
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x86]));  // ≠
                     break;
                 case 8744:
-                    ch = Convert.ToChar(w1252.GetString([0xFA]));  // ∨
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xFA]));  // ∨
                     break;
-                // The byte comes from the UTF-8 literal of the caret itself, so on an
-                // ASCII-compatible code page such as Windows-1252 or Latin-1 the character
-                // round-trips unchanged.
+                // The byte is the caret's own ASCII code, so on an ASCII-compatible code page such
+                // as Windows-1252 or Latin-1 the character round-trips unchanged.
                 case 94:
-                    ch = Convert.ToChar(w1252.GetString(["^"u8[0]]));  // ^
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x5E]));  // ^
                     break;
                 case 215:
-                    ch = Convert.ToChar(w1252.GetString([0x92]));  // ×
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x92]));  // ×
                     break;
                 case 247:
-                    ch = Convert.ToChar(w1252.GetString([0xF6]));  // ÷
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xF6]));  // ÷
                     break;
                 case 9066:
-                    ch = Convert.ToChar(w1252.GetString([0x9E]));  // ⍪
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x9E]));  // ⍪
                     break;
                 case 8801:
-                    ch = Convert.ToChar(w1252.GetString([0xF0]));  // ≡
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xF0]));  // ≡
                     break;
                 case 9067:
-                    ch = Convert.ToChar(w1252.GetString([0x13]));  // ⍫
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x13]));  // ⍫
                     break;
                 case 9042:
-                    ch = Convert.ToChar(w1252.GetString([0x1F]));  // ⍒
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x1F]));  // ⍒
                     break;
                 case 9035:
-                    ch = Convert.ToChar(w1252.GetString([0x1E]));  // ⍋
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x1E]));  // ⍋
                     break;
                 case 9021:
-                    ch = Convert.ToChar(w1252.GetString([0xE8]));  // ⌽
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xE8]));  // ⌽
                     break;
                 case 9033:
-                    ch = Convert.ToChar(w1252.GetString([0xED]));  // ⍉
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xED]));  // ⍉
                     break;
                 case 8854:
-                    ch = Convert.ToChar(w1252.GetString([0xE9]));  // ⊖
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xE9]));  // ⊖
                     break;
                 case 9055:
-                    ch = Convert.ToChar(w1252.GetString([0x0F]));  // ⍟
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x0F]));  // ⍟
                     break;
                 case 9073:
-                    ch = Convert.ToChar(w1252.GetString([0xE5]));  // ⍱
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xE5]));  // ⍱
                     break;
                 case 9074:
-                    ch = Convert.ToChar(w1252.GetString([0xEA]));  // ⍲
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xEA]));  // ⍲
                     break;
                 case 9017:
-                    ch = Convert.ToChar(w1252.GetString([0x98]));  // ⌹
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x98]));  // ⌹
                     break;
                 case 8900:
-                    ch = Convert.ToChar(w1252.GetString([0x04]));  // ⋄
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x04]));  // ⋄
                     break;
                 case 9077:
-                    ch = Convert.ToChar(w1252.GetString([0x17]));  // ⍵
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x17]));  // ⍵
                     break;
                 case 8714:
-                    ch = Convert.ToChar(w1252.GetString([0xEE]));  // ∊
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xEE]));  // ∊
                     break;
                 case 9076:
-                    ch = Convert.ToChar(w1252.GetString([0xFB]));  // ⍴
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xFB]));  // ⍴
                     break;
-                // This guarded pattern matches the tilde exactly as a constant case 126 would, and
-                // like the caret it is re-decoded from its own ASCII byte.
-                case var _ when intCh == 0x7E:
-                    ch = Convert.ToChar(w1252.GetString(["~"u8[0]]));  // ~
+                // Like the caret, the tilde is re-decoded from its own ASCII byte.
+                case 126:
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x7E]));  // ~
                     break;
                 case 8593:
-                    ch = Convert.ToChar(w1252.GetString([0x18]));  // ↑
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x18]));  // ↑
                     break;
                 case 8595:
-                    ch = Convert.ToChar(w1252.GetString([0x19]));  // ↓
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x19]));  // ↓
                     break;
                 case 9075:              // ⍳
-                    ch = Convert.ToChar(w1252.GetString([0xE2]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xE2]));
                     break;
                 case 9675:              // ○
-                    ch = Convert.ToChar(w1252.GetString([0xF9]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xF9]));
                     break;
                 case 8592:              // ←
-                    ch = Convert.ToChar(w1252.GetString([0x06]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x06]));
                     break;
                 case 8594:              // →
-                    ch = Convert.ToChar(w1252.GetString([0x1A]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x1A]));
                     break;
                 case 8802:              // ≢
-                    ch = Convert.ToChar(w1252.GetString([0x7F]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x7F]));
                     break;
                 // The euro sign, and the letter ò at 242 further down, are remapped too, so
                 // ordinary text containing them is altered as well as APL symbols.
                 case 8364:              // €
-                    ch = Convert.ToChar(w1252.GetString([0x02]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x02]));
                     break;
                 case 9079:              // ⍷
-                    ch = Convert.ToChar(w1252.GetString([0x03]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x03]));
                     break;
                 case 9064:              // ⍨
-                    ch = Convert.ToChar(w1252.GetString([0x9F]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x9F]));
                     break;
                 case 242:               // ò
-                    ch = Convert.ToChar(w1252.GetString([0x15]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x15]));
                     break;
                 case 9054:              // ⍞
-                    ch = Convert.ToChar(w1252.GetString([0x97]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x97]));
                     break;
                 case 9068:              // ⍬
-                    ch = Convert.ToChar(w1252.GetString([0x16]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x16]));
                     break;
                 case 9082:              // ⍺
-                    ch = Convert.ToChar(w1252.GetString([0xE0]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xE0]));
                     break;
                 case 8968:              // ⌈
-                    ch = Convert.ToChar(w1252.GetString([0x8D]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x8D]));
                     break;
                 case 8970:              // ⌊
-                    ch = Convert.ToChar(w1252.GetString([0x8F]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x8F]));
                     break;
                 case 8711:              // ∇
-                    ch = Convert.ToChar(w1252.GetString([0xEC]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xEC]));
                     break;
                 case 8710:              // ∆
-                    ch = Convert.ToChar(w1252.GetString([0x91]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x91]));
                     break;
                 case 8728:              // ∘
-                    ch = Convert.ToChar(w1252.GetString([0xF8]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xF8]));
                     break;
                 case 9109:              // ⎕
-                    ch = Convert.ToChar(w1252.GetString([0x95]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x95]));
                     break;
                 case 9038:              // ⍎
-                    ch = Convert.ToChar(w1252.GetString([0xF5]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xF5]));
                     break;
                 case 9045:              // ⍕
-                    ch = Convert.ToChar(w1252.GetString([0xF4]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xF4]));
                     break;
                 case 8866:              // ⊢
-                    ch = Convert.ToChar(w1252.GetString([0x1D]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x1D]));
                     break;
                 case 9049:              // ⍙
-                    ch = Convert.ToChar(w1252.GetString([0xF1]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xF1]));
                     break;
                 case 9015:              // ⌷
-                    ch = Convert.ToChar(w1252.GetString([0xA9]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xA9]));
                     break;
                 case 8867:              // ⊣
-                    ch = Convert.ToChar(w1252.GetString([0x1C]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x1C]));
                     break;
                 case 8834:              // ⊂
-                    ch = Convert.ToChar(w1252.GetString([0x0B]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x0B]));
                     break;
                 case 8835:              // ⊃
-                    ch = Convert.ToChar(w1252.GetString([0x0E]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0x0E]));
                     break;
                 case 8745:              // ∩
-                    ch = Convert.ToChar(w1252.GetString([0xEF]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xEF]));
                     break;
                 case 8746:              // ∪
-                    ch = Convert.ToChar(w1252.GetString([0xFC]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xFC]));
                     break;
                 case 8869:              // ⊥
-                    ch = Convert.ToChar(w1252.GetString([0xE6]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xE6]));
                     break;
                 case 8868:              // ⊤
-                    ch = Convert.ToChar(w1252.GetString([0xE7]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xE7]));
                     break;
                 case 8739:              // ∣
-                    ch = Convert.ToChar(w1252.GetString([0xFE]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xFE]));
                     break;
                 case 9053:              // ⍝
-                    ch = Convert.ToChar(w1252.GetString([0xA6]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xA6]));
                     break;
                 case 9024:              // ⍀
-                    ch = Convert.ToChar(w1252.GetString([0xA7]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xA7]));
                     break;
                 case 9023:              // ⌿
-                    ch = Convert.ToChar(w1252.GetString([0xEB]));
+                    ch = Convert.ToChar(ansiEncoding.GetString([0xEB]));
                     break;
             }
             // Appended whether or not a case matched, so unmapped characters, carriage returns
             // included, are copied as they are.
-            templist.Add(ch);
+            converted.Add(ch);
         }
         // Only line feeds are removed, so a CRLF pair keeps its carriage return. Example:
         // "x←1\r\ny" becomes "x", the mapped arrow, "1", "\r", "y", which is five characters.
-        return new string(templist.ToArray()).Replace("\n", "");
+        return new string(converted.ToArray()).Replace("\n", "");
     }
 }
