@@ -69,8 +69,8 @@ public static class Extensions
                     {
                         // Only string cells lose their line feeds; every other cell is stored as
                         // R.NET returns it.
-                        if (df[i - 1, j] is string)
-                            dfObj[j, i] = ((string)df[i - 1, j]).Replace("\n", "");
+                        if (df[i - 1, j] is string cell)
+                            dfObj[j, i] = cell.Replace("\n", "");
                         else
                             dfObj[j, i] = df[i - 1, j];
                     }
@@ -102,14 +102,14 @@ public static class Extensions
                 {
                     try
                     {
-                        var chrObj = evalRes.AsCharacterMatrix();
-                        var charObj = new string[chrObj.ColumnCount, chrObj.RowCount];
-                        for (var i = 0; i < chrObj.RowCount; i++)
+                        var chrMat = evalRes.AsCharacterMatrix();
+                        var charObj = new string[chrMat.ColumnCount, chrMat.RowCount];
+                        for (var i = 0; i < chrMat.RowCount; i++)
                         {
-                            for (var j = 0; j < chrObj.ColumnCount; j++)
+                            for (var j = 0; j < chrMat.ColumnCount; j++)
                             {
                                 // Unlike ToStringMat, this path keeps line feeds inside cells.
-                                charObj[j, i] = Convert.ToString(chrObj[i, j]);
+                                charObj[j, i] = Convert.ToString(chrMat[i, j]);
                             }
                         }
                         objRes = charObj;
@@ -168,19 +168,18 @@ public static class Extensions
         if (command.Contains("=") || command.Contains("<-"))
         {
             var sp1 = command.IndexOf("=");
-            // A missing marker, or a first '=' that begins "==", becomes 0x186A0, so Math.Min picks
+            // A missing marker, or a first '=' that begins "==", becomes 100000, so Math.Min picks
             // the position of the other marker; the loop then stops at the '=' itself.
-            sp1 = sp1 == -1 || sp1 == command.IndexOf("==") ? 0x186A0 : sp1;
+            sp1 = sp1 == -1 || sp1 == command.IndexOf("==") ? 100000 : sp1;
             var sp2 = command.IndexOf("<-");
-            sp2 = sp2 == -1 ? 0x186A0 : sp2;
+            sp2 = sp2 == -1 ? 100000 : sp2;
             var min = Math.Min(sp1, sp2);
             // Every character before the first marker must be a letter or digit. "x1<-5" gives min
             // 2 and passes on 'x' and '1', while "df$a=1" fails at '$', and names containing '.'
             // or '_' also fail.
             for (var i = 0; i < min; i++)
             {
-                if (char.IsLetterOrDigit(command[i])) continue;
-                return false;
+                if (!char.IsLetterOrDigit(command[i])) return false;
             }
             return true;
         }
@@ -194,8 +193,7 @@ public static class Extensions
     public static bool IsValidIdentifier(this string varName)
     {
         // A new C# provider is created on every call.
-        var instance = CodeDomProvider.CreateProvider("C#");
-        return instance.IsValidIdentifier(varName);
+        return CodeDomProvider.CreateProvider("C#").IsValidIdentifier(varName);
     }
 
     /// <summary>
